@@ -1,0 +1,7 @@
+using Avalonia.Controls;
+
+namespace SkillShelf.Desktop;
+
+public partial class MainWindow : Window
+{
+}
