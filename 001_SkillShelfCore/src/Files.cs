@@ -366,3 +366,15 @@ public static class Files
         return report.Length == 0 ? "No content changes." : report.ToString();
     }
 }
+
+/// <summary>Swaps a symbolic link over an existing path in one rename(2), so the path is never missing.</summary>
+public static class AtomicLink
+{
+    [DllImport("libc", SetLastError = true)] private static extern int rename(string oldPath, string newPath);
+
+    // File.Move refuses a link to a folder, so the kernel call is made directly.
+    public static void Replace(string temporary, string path)
+    {
+        if (rename(temporary, path) != 0) throw new IOException("Unable to replace the link at " + path, new Win32Exception(Marshal.GetLastPInvokeError()));
+    }
+}

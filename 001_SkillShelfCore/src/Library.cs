@@ -280,7 +280,7 @@ public sealed class Library
             throw new IOException("Skill files changed during activation. They were preserved; check for updates again.");
         store.ReplaceLink(Current(skill), snapshot);
         skill.Active = snapshot;
-        skill.Description = Files.Metadata(snapshot).description;
+        skill.Description = Files.Metadata(snapshot).Description;
         skill.Baseline = baseline;
         skill.Pending = null;
     }
@@ -300,7 +300,7 @@ public sealed class Library
                 foreach (Skill skill in state.Skills.Where(s => s.SourceId == source.Id && !s.Paused))
                 {
                     string folder = skill.RelativePath == "." ? root : Files.SafeChild(root, skill.RelativePath);
-                    if (Files.Metadata(folder).name != skill.Name)
+                    if (Files.Metadata(folder).Name != skill.Name)
                         throw new InvalidDataException("Upstream renamed the skill; map the source explicitly before updating.");
                     string upstream = Files.Hash(folder);
                     if (skill.Baseline != null && Files.Hash(skill.Baseline) == upstream) continue;

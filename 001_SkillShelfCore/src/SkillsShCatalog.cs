@@ -68,12 +68,16 @@ public sealed class SkillsShCatalog(HttpClient? client=null):ISkillsCatalog
     /// </summary>
     static readonly HttpClient SharedClient=new(){Timeout=TimeSpan.FromSeconds(20)};
     readonly HttpClient client=client??SharedClient;
+    /// <summary>
+    /// SKILLSHELF_CATALOG replaces https://skills.sh in the API addresses when it is set; listings stay on skills.sh.
+    /// </summary>
+    static string Api=>Environment.GetEnvironmentVariable("SKILLSHELF_CATALOG")?.TrimEnd('/')??"https://skills.sh";
 
     public Task<CatalogPage> BrowseAsync(string view,int page,CancellationToken token)
     {
         if(page<0||page>10_000)throw new ArgumentOutOfRangeException(nameof(page));
         var endpoint=view switch{"Popular"=>"all-time","Trending"=>"trending",_=>throw new ArgumentException("Choose Popular or Trending.",nameof(view))};
-        var url=$"https://skills.sh/api/skills/{endpoint}/{page}";
+        var url=$"{Api}/api/skills/{endpoint}/{page}";
         // Browse keeps at most 200 items and search at most 100.
         return FetchAsync(url,view=="Trending",200,token);
     }
@@ -82,7 +86,7 @@ public sealed class SkillsShCatalog(HttpClient? client=null):ISkillsCatalog
     {
         // The length limits apply to the trimmed query.
         query=query.Trim();if(query.Length is <2 or >200)throw new ArgumentException("Enter between 2 and 200 characters to search.",nameof(query));
-        return FetchAsync("https://skills.sh/api/search?q="+Uri.EscapeDataString(query)+"&limit=100",false,100,token);
+        return FetchAsync(Api+"/api/search?q="+Uri.EscapeDataString(query)+"&limit=100",false,100,token);
     }
 
     /// <remarks>

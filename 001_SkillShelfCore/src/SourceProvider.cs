@@ -2,7 +2,7 @@ namespace SkillShelf.Core;
 
 public sealed class SourceProvider(Paths paths) : ISourceProvider
 {
-    public async Task<(string BundlePath, string Revision)> Fetch(Source source, CancellationToken token)
+    public async Task<(string Path, string Revision)> Fetch(Source source, CancellationToken token)
     {
         // Local folders are used as they are and are not checked here.
         if (source.Local) return (Path.GetFullPath(source.Location), "local");

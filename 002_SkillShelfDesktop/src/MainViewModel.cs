@@ -401,7 +401,7 @@ public partial class MainViewModel(Library library, ISkillsCatalog? catalog = nu
         var discovery = await library.Discover(SourceInput, token);
         discoveredSource = discovery.source;
         Available.Clear();
-        foreach (var item in discovery.skills) Available.Add(new(item.path, item.display, item.details));
+        foreach (var item in discovery.entries) Available.Add(new(item.Path, item.Name, item.Description));
         SelectedAvailable = Available.FirstOrDefault();
     }, "Source loaded. Select a skill, then add it or map it to an imported copy.");
     [RelayCommand]
@@ -817,7 +817,7 @@ public partial class MainViewModel(Library library, ISkillsCatalog? catalog = nu
 
     [RelayCommand] private void OpenDiscoverListing() => OpenDiscoverUrl(SelectedDiscoverSkill?.ListingUrl, "skills.sh");
     [RelayCommand] private void OpenDiscoverSource() => OpenDiscoverUrl(SelectedDiscoverSkill?.RepositoryUrl, "github.com");
-    private static void OpenDiscoverUrl(string? value, string host)
+    internal static void OpenDiscoverUrl(string? value, string host)
     {
         if (!Uri.TryCreate(value, UriKind.Absolute, out var uri) || uri.Scheme != Uri.UriSchemeHttps ||
             uri.Host != host && !(host == "skills.sh" && uri.Host == "www.skills.sh") || uri.UserInfo.Length > 0) return;

@@ -84,6 +84,7 @@ public partial class MainWindow : Window
     {
         InitializeComponent();
         InitializeEditor();
+        InitializeCardTemplates();
         SizeChanged += (_, _) => UpdateLayoutClasses();
         // Tunnel routing lets the window handle Ctrl/Cmd+S and Ctrl/Cmd+K before the focused
         // editor or text box sees the key.
@@ -101,19 +102,7 @@ public partial class MainWindow : Window
                 && DataContext is MainViewModel vm && vm.Idle)
             {
                 e.Handled = true;
-                // Leaving the editor (or an editor change already under way) needs the
-                // unsaved-changes check first. A refusal leaves focus where it was.
-                if ((vm.IsEditorWorkspace || vm.EditorTransitioning)
-                    && !await vm.ConfirmEditorTransitionAsync()) return;
-                // Workspace 6 has its own search box; any other workspace switches to the full
-                // list and focuses the skill search.
-                if (vm.SelectedWorkspace == 6)
-                    this.FindControl<TextBox>("DiscoverSearch")?.Focus();
-                else
-                {
-                    vm.ShowAllCommand.Execute(null);
-                    this.FindControl<TextBox>("SkillSearch")?.Focus();
-                }
+                await FocusSearchAsync(vm);
             }
         }, RoutingStrategies.Tunnel);
         Opened += async (_, _) =>
