@@ -36,7 +36,7 @@ public partial class MainWindow : Window
         // The nearest Border ancestor is the card itself, so any style that changes the card's
         // BorderBrush recolors this outline. Wrapping the chrome in another Border would change
         // which brush it follows.
-        cardChrome.Bind(FacetChrome.StrokeProperty, new ReflectionBinding("$parent[Border].BorderBrush"));
+        cardChrome.Bind(FacetChrome.StrokeProperty, new ReflectionBinding("BorderBrush") { RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor) { AncestorType = typeof(Border) } });
         root.Children.Add(cardChrome);
 
         // Columns: icon 72, gap 18, details *, gap 12, button 76. The Auto row below holds the
