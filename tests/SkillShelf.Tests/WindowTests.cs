@@ -25,6 +25,14 @@ public static class TestApp
             if (DateTime.Now > end) throw new TimeoutException("The window did not get there in time.");
     }
 
+    /// <summary>The last target the open stand-in was given; it runs on its own, so this waits for it.</summary>
+    public static async Task<string> LastOpened(Sandbox box)
+    {
+        var log = Path.Combine(box.Folder, "open.log");
+        await Until(() => File.Exists(log) && File.ReadAllText(log).EndsWith('\n'));
+        return File.ReadAllLines(log).Last();
+    }
+
     /// <summary>A bank with one skill from a local source, and the window opened on it after its first refresh.</summary>
     public static async Task<(MainWindow Window, MainViewModel Model)> Open(Sandbox box, string name = "alpha")
     {
@@ -96,6 +104,21 @@ public class WindowTests
 
         ((Markdown.Avalonia.Markdown)window.FindControl<MarkdownScrollViewer>("EditorPreview")!.Engine).HyperlinkCommand!.Execute("guide.md");
         await TestApp.Until(() => model.SelectedEditorFile?.Path == "guide.md" && model.EditorContent == "# Guide\n");
+    }
+
+    [AvaloniaFact]
+    public async Task OpenOnGitHubOpensTheSelectedSkillsSource()
+    {
+        using var box = new Sandbox();
+        var (source, _) = await box.Library.Discover("https://github.com/acme/solo-skill");
+        await box.Library.Add(source, ".");
+        var model = new MainViewModel(box.Paths);
+        var window = new MainWindow { DataContext = model };
+        window.Show();
+        await TestApp.Until(() => model.HasSkill && model.Idle);
+        window.GetVisualDescendants().OfType<Button>().Single(b => b.Content as string == "Open on GitHub")
+            .RaiseEvent(new Avalonia.Interactivity.RoutedEventArgs(Button.ClickEvent));
+        Assert.Equal("https://github.com/acme/solo-skill", await TestApp.LastOpened(box));
     }
 
     [Fact]
