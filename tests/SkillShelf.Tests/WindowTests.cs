@@ -65,6 +65,17 @@ public class WindowTests
     }
 
     [AvaloniaFact]
+    public async Task DiscoverOnStartOpensDiscoverAfterTheFirstRefresh()
+    {
+        using var box = new Sandbox();
+        CatalogServer.Use();
+        var model = new MainViewModel(box.Paths);
+        new MainWindow { DataContext = model, OpenDiscoverOnStart = true }.Show();
+        await TestApp.Until(() => model.DiscoverItems.Count > 0);
+        Assert.True(model.IsDiscoverNavigationSelected);
+    }
+
+    [AvaloniaFact]
     public async Task ClickOnACardsCodexPillLinksTheSkill()
     {
         using var box = new Sandbox();
