@@ -56,10 +56,8 @@ public partial class MainWindow : Window
 
     private void OnWindowSizeChanged(object? sender, SizeChangedEventArgs e) => UpdateLayoutClasses();
 
-    private void OnWindowPropertyChanged(object? sender, AvaloniaPropertyChangedEventArgs e)
-    {
-        if (e.Property == WindowStateProperty) UpdateLayoutClasses();
-    }
+    // A window-state change also resizes the window, so SizeChanged already updates the layout.
+    private void OnWindowPropertyChanged(object? sender, AvaloniaPropertyChangedEventArgs e) { }
 
     private void OnKeyDown(object? sender, KeyEventArgs e)
     {
