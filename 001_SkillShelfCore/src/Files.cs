@@ -30,8 +30,10 @@ internal sealed class EditorDirectory : IDisposable
     private static extern long readlink(string path, byte[] value, nuint size);
 
     private static bool Darwin => OperatingSystem.IsMacOS();
-    private static int NoFollow => Darwin ? 0x0100 : 0x00020000;
-    private static int DirectoryFlag => Darwin ? 0x00100000 : 0x00010000;
+    // Linux on Arm numbers these two flags differently: there the x86 values mean large-file and direct I/O.
+    private static bool Arm => RuntimeInformation.ProcessArchitecture is Architecture.Arm64 or Architecture.Arm;
+    private static int NoFollow => Darwin ? 0x0100 : Arm ? 0x00008000 : 0x00020000;
+    private static int DirectoryFlag => Darwin ? 0x00100000 : Arm ? 0x00004000 : 0x00010000;
     private static int CloseOnExec => Darwin ? 0x01000000 : 0x00080000;
     private static int NonBlock => Darwin ? 0x0004 : 0x00000800;
     private static int Create => Darwin ? 0x0200 : 0x00000040;
