@@ -110,6 +110,7 @@ public sealed class Library
         (string name, string description) meta = Files.Metadata(item.Folder);
         // Names are compared case-sensitively here, while AddCatalog ignores case.
         if (state.Skills.SingleOrDefault(s => s.Name == meta.name) != null) throw new IOException("This name already exists in the bank. Keep the other copy external or resolve the duplicate first.");
+        if (Path.Combine(store.Paths.Skills(item.Agent), meta.name) != item.Folder) throw new InvalidDataException("Folder and skill names differ; rename explicitly before importing.");
         Skill skill = new() { Name = meta.name, Description = meta.description, Active = store.Snapshot(item.Folder) };
         string lockPath = Path.Combine(store.Paths.Home, ".agents/.skill-lock.json");
         if (item.Agent == Agent.Codex && File.Exists(lockPath))
@@ -135,7 +136,6 @@ public sealed class Library
             if (document?["skills"] is JsonObject skills && skills.Remove(meta.name)) store.ReplaceFile(lockPath, document.ToJsonString(Json.Options));
         }
         store.ReplaceLink(Current(skill), skill.Active);
-        if (Path.Combine(store.Paths.Skills(item.Agent), skill.Name) != item.Folder) throw new InvalidDataException("Folder and skill names differ; rename explicitly before importing.");
         store.ReplaceLink(item.Folder, Current(skill), true);
         skill.Enabled[item.Agent] = true;
         state.Skills.Add(skill);
@@ -359,6 +359,7 @@ public sealed class Library
         if (Files.Hash(skill.Active) != candidate.InputHash) throw new IOException("Your active files changed. Generate a new proposal first.");
         string folder = Proposals.Materialize(store.Paths.Root, skill, candidate, proposal);
         Activate(skill, folder, candidate.Upstream, candidate.InputHash);
+        Files.Delete(folder);
         skill.Guidance = proposal.Guidance;
         Store.Log(state, "Approved update for " + skill.Name + ".");
         return Task.FromResult(true);

@@ -67,13 +67,23 @@ public class LibraryTests
     }
 
     [Fact]
-    public async Task AdoptRefusesAnUnknownLockVersionAndLeavesTheFolder()
+    public async Task AdoptRefusesAnUnknownLockVersionOrAMismatchedNameAndLeavesTheFolder()
     {
         using var box = new Sandbox();
         var folder = box.Skill(Path.Combine(box.Paths.Skills(Agent.Codex), "gamma"), "gamma");
         File.WriteAllText(Path.Combine(box.Home, ".agents/.skill-lock.json"), """{"version":2,"skills":{}}""");
         await Assert.ThrowsAsync<InvalidDataException>(async () => await box.Library.Adopt((await box.Library.Inventory()).Single()));
         Assert.Null(new DirectoryInfo(folder).LinkTarget);
+        Assert.Empty((await box.Library.State()).Skills);
+
+        // A folder named otherwise than its skill is refused before the bank changes.
+        var lockText = """{"version":3,"skills":{"zeta":{"sourceUrl":"https://github.com/acme/agent-skills"}}}""";
+        File.WriteAllText(Path.Combine(box.Home, ".agents/.skill-lock.json"), lockText);
+        Directory.Move(folder, Path.Combine(box.Paths.Skills(Agent.Codex), "renamed"));
+        box.Skill(Path.Combine(box.Paths.Skills(Agent.Codex), "renamed"), "zeta");
+        await Assert.ThrowsAsync<InvalidDataException>(async () => await box.Library.Adopt((await box.Library.Inventory()).Single()));
+        Assert.Equal(lockText, File.ReadAllText(Path.Combine(box.Home, ".agents/.skill-lock.json")));
+        Assert.False(Directory.Exists(Path.Combine(box.Root, "skills")));
         Assert.Empty((await box.Library.State()).Skills);
     }
 
