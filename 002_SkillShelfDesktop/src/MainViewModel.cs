@@ -193,6 +193,7 @@ public partial class MainViewModel(Library library, ISkillsCatalog? catalog = nu
                     ? Proposals.Materialize(library.Store.Paths.Root, value, pending, proposal)
                     : pending.Upstream;
                 Changes = $"{pending.Proposal?.Summary ?? "Upstream changes. Request an AI proposal to preserve your edits."}\n\n{Files.Diff(value.Active, proposed)}";
+                if (proposed != pending.Upstream) Files.Delete(proposed);
                 if (pending.Proposal is { } current)
                     Changes = $"{Changes}\n\nOpen questions: {string.Join("; ", current.Unresolved)}\n\nProposed evolving summary:\n{current.Guidance}";
             }
@@ -514,7 +515,7 @@ public partial class MainViewModel(Library library, ISkillsCatalog? catalog = nu
     [RelayCommand]
     private Task DisableSchedule() => Work(async _ => await new Scheduler(library.Store.Paths).Disable(),
         "Background checks disabled.");
-    [RelayCommand] private void OpenFolder() => System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("/usr/bin/open") { ArgumentList = { SelectedSkill?.Active ?? library.Store.Paths.Root }, UseShellExecute = false });
+    [RelayCommand] private void OpenFolder() => System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("/usr/bin/open") { ArgumentList = { SelectedSkill?.Active ?? library.Store.Paths.Root }, UseShellExecute = false })?.Dispose();
 
     public bool IsDiscoverNavigationSelected => SelectedWorkspace == 6;
     public bool HasDiscoverItems => DiscoverItems.Count > 0;
@@ -1000,9 +1001,9 @@ public partial class MainViewModel(Library library, ISkillsCatalog? catalog = nu
     [RelayCommand]
     private async Task OpenEditor()
     {
-        // Does nothing while the editor is already open. The workspace switches to 7 only after
-        // the file list arrives and the same skill is still selected.
-        if (SelectedSkill is not { } skill || SelectedWorkspace == 7 || !await ConfirmEditorTransitionAsync()) return;
+        // Does nothing while the editor already shows this skill. The workspace switches to 7 only
+        // after the file list arrives and the same skill is still selected.
+        if (SelectedSkill is not { } skill || SelectedWorkspace == 7 && editorSkillId == skill.Id || !await ConfirmEditorTransitionAsync()) return;
         (int request, var cancellation) = BeginEditorRead();
         try
         {

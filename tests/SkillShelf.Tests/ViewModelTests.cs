@@ -221,7 +221,10 @@ public class ViewModelTests
         File.WriteAllText(Path.Combine(source, "notes.md"), "Notes.\n");
         var (found, _) = await box.Library.Discover(source);
         await box.Library.Add(found, ".");
+        var (other, _) = await box.Library.Discover(box.Skill(Path.Combine(box.Folder, "other"), "beta"));
+        await box.Library.Add(other, ".");
         var model = await Started(box);
+        model.SelectedSkill = model.Skills.Single(s => s.Name == "alpha");
         var decisions = new Queue<EditorLeaveDecision>([EditorLeaveDecision.Cancel, EditorLeaveDecision.Discard, EditorLeaveDecision.Save]);
         model.EditorDecision = () => Task.FromResult(decisions.Dequeue());
         await model.OpenEditorCommand.ExecuteAsync(null);
@@ -246,6 +249,13 @@ public class ViewModelTests
         await model.SelectEditorFileAsync(notes);
         Assert.Equal("Notes.\n", model.EditorContent);
         Assert.DoesNotContain("Draft.", File.ReadAllText(skillFile));
+        // Picking another skill while the editor is open opens that skill's files.
+        model.SelectedSkill = model.Skills.Single(s => s.Name == "beta");
+        await TestApp.Until(() => model.EditorTitle == "beta" && model.EditorContent.Contains("name: beta"));
+        Assert.Equal((7, "beta"), (model.SelectedWorkspace, model.SelectedSkill?.Name));
+        model.SelectedSkill = model.Skills.Single(s => s.Name == "alpha");
+        await TestApp.Until(() => model.EditorTitle == "alpha" && model.SelectedEditorFile?.Path == "SKILL.md");
+        await model.SelectEditorFileAsync(model.EditorFiles.Single(f => f.Path == "notes.md"));
         model.EditorContent = "Notes, edited.\n";
         model.CloseEditorCommand.Execute(null);
         await TestApp.Until(() => model.SelectedWorkspace == 0);
