@@ -14,7 +14,7 @@ until grep -q listening "$work/catalog.out" 2>/dev/null; do sleep 0.1; done
 export SKILLSHELF_CATALOG=$(awk '{print $3}' "$work/catalog.out")
 export PATH="$here/bin:$PATH"
 if [ ! -e /usr/bin/open ] && [ -w /usr/bin ]; then install -m 755 "$here/bin/open" /usr/bin/open; fi
-dotnet build "$here/../002_SkillShelfDesktop" -v q -nologo >/dev/null
-app=("dotnet" "run" "--no-build" "--project" "$here/../002_SkillShelfDesktop" "--")
+dotnet build "$here/../src/SkillShelf.Desktop" -v q -nologo >/dev/null
+app=("dotnet" "run" "--no-build" "--project" "$here/../src/SkillShelf.Desktop" "--")
 if [ -z "${DISPLAY:-}" ] && [ "$*" != "--check-updates" ]; then app=(xvfb-run -a -s "-screen 0 1280x800x24" "${app[@]}"); fi
 "${app[@]}" "$@"
