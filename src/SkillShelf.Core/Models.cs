@@ -1,6 +1,11 @@
 using System.Text.Json.Serialization;
 namespace SkillShelf.Core;
 
+public enum Agent { Codex, Claude }
+/// <summary>
+/// ContentHash is optional in the constructor and defaults to an empty string.
+/// </summary>
+public sealed record CatalogPreview(Source Source, string RelativePath, string Name, string Description, string Instructions, string Revision, string ContentHash = "");
 public sealed record DiscoveredSkill(string Folder, string Name, string Description, Agent Agent, bool Managed, bool NativeOwned);
 public sealed record PluginItem(Agent Agent, string Id, string Version, bool? Enabled, bool CanToggle, bool CanUpdate, string Note);
 public static class Json

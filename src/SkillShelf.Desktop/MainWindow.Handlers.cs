@@ -15,7 +15,7 @@ public partial class MainWindow : Window
     {
         SetCardTemplate("SkillList", null, CreateSkillCardPanel);
         SetCardTemplate("AvailableList", BuildSkillCard);
-        SetCardTemplate("PluginList", BuildInstalledSkillCard);
+        SetCardTemplate("PluginList", BuildPluginCard);
         SetCardTemplate("DiscoverList", BuildDiscoverCard, BuildSkillCardPanel);
         SetCardTemplate("EditorFileList", BuildPathRow);
     }

@@ -15,9 +15,9 @@ namespace SkillShelf.Desktop;
 
 public partial class MainWindow : Window
 {
-    private partial class XamlClosure_1
+    private partial class InstalledCardTemplate
     {
-        public static object Build_5(IServiceProvider ss)
+        public static object BuildPanel(IServiceProvider services)
         {
             return new SkillCardPanel();
         }
@@ -26,11 +26,11 @@ public partial class MainWindow : Window
         /// Builds one card per item. The bindings read Name, Description and Agent from the item's
         /// DataContext by reflection at runtime.
         /// </summary>
-        public static object Build_6(IServiceProvider ss)
+        public static object BuildCard(IServiceProvider services)
         {
             // Null when the root object is not a MainWindow; the Inspect button then gets no Click
             // handler.
-            var window = (ss.GetService(typeof(IRootObjectProvider)) as IRootObjectProvider)?.RootObject as MainWindow;
+            var window = (services.GetService(typeof(IRootObjectProvider)) as IRootObjectProvider)?.RootObject as MainWindow;
 
             var card = new Border();
             card.Classes.Add("card");
@@ -92,7 +92,7 @@ public partial class MainWindow : Window
             iconBox.Child = icon;
             icon.Bind(Path.DataProperty, new ReflectionBinding("Name")
             {
-                Converter = (IValueConverter?)new StaticResourceExtension("SkillIcon").ProvideValue(ss)
+                Converter = (IValueConverter?)new StaticResourceExtension("SkillIcon").ProvideValue(services)
             });
             icon.Bind(Shape.StrokeProperty, icon.GetResourceObservable("WeeAccent"));
             icon.StrokeThickness = 1.5;

@@ -48,7 +48,7 @@ public partial class MainWindow : Window
         return card;
     }
 
-    private static Control BuildInstalledSkillCard()
+    private static Control BuildPluginCard()
     {
         var idText = new TextBlock();
         idText.Bind(TextBlock.TextProperty, new ReflectionBinding("Id"));
