@@ -142,7 +142,7 @@ internal sealed class EditorDirectory : IDisposable
         while ((count = stream.Read(chunk, 0, chunk.Length)) > 0)
         {
             // Checked before appending; a file of exactly 20 MiB is accepted.
-            if (output.Length + count > 20 * 1024 * 1024)
+            if (output.Length + count > Library.MaxEditorFileBytes)
                 throw new InvalidDataException("This file exceeds the 20 MiB editor limit.");
             output.Write(chunk, 0, count);
         }
@@ -195,7 +195,7 @@ internal sealed class EditorDirectory : IDisposable
             : RuntimeInformation.ProcessArchitecture == Architecture.X64 ? BitConverter.ToUInt32(buffer, 24) : BitConverter.ToUInt32(buffer, 16);
         if ((mode & 0xF000) != 0x8000) throw new InvalidDataException("Only regular files can be opened in the skill editor.");
         // Keeps the low 12 bits: permissions plus setuid, setgid and sticky.
-        return (UnixFileMode)(int)(mode & 0x0fff);
+        return (UnixFileMode)(mode & 0x0fff);
     }
 
     /// <summary>Resolve the exact parent object identity, not just its original path, before and after I/O.</summary>

@@ -50,11 +50,11 @@ public sealed class Library
                 if (File.Exists(Path.Combine(dir, "SKILL.md")))
                     try
                     {
-                        (string name, string description) id = Files.Metadata(dir);
+                        (string name, string description) metadata = Files.Metadata(dir);
                         // Managed only when the link target string equals the current path
                         // exactly, so a link written with a differently spelled path counts as
                         // unmanaged.
-                        result.Add(new DiscoveredSkill(dir, id.name, id.description, agent, state.Skills.Any(s => Path.GetFileName(dir) == s.Name &&
+                        result.Add(new DiscoveredSkill(dir, metadata.name, metadata.description, agent, state.Skills.Any(s => Path.GetFileName(dir) == s.Name &&
                             new DirectoryInfo(dir).LinkTarget == Current(s)),
                             File.Exists(Path.Combine(dir, ".claude-plugin/plugin.json")) || File.Exists(Path.Combine(dir, "plugin.json"))));
                     }
@@ -639,8 +639,8 @@ public sealed class Library
             default: throw new InvalidDataException("This file uses an unsupported encoding.");
         }
         byte[] result = new byte[preamble.Length + payload.Length];
-        ReadOnlySpan<byte> first = preamble; first.CopyTo(result.AsSpan(0, first.Length));
-        ReadOnlySpan<byte> second = payload; second.CopyTo(result.AsSpan(first.Length, second.Length));
+        preamble.CopyTo(result, 0);
+        payload.CopyTo(result, preamble.Length);
         return result;
     }
     /// <summary>

@@ -59,7 +59,7 @@ public static class Proposals
         // The proposal may only touch paths that exist upstream or locally; touched rejects a path
         // that appears twice.
         var upstream=Files.ReadTree(pending.Upstream); var customised=Files.ReadTree(skill.Active); var paths=new HashSet<string>(upstream.Keys.Union(customised.Keys),StringComparer.Ordinal); var touched=new HashSet<string>(StringComparer.Ordinal);
-        var base_=Path.Combine(root,"reviews",Guid.NewGuid().ToString("N"));Files.Copy(pending.Upstream,base_);
+        var review=Path.Combine(root,"reviews",Guid.NewGuid().ToString("N"));Files.Copy(pending.Upstream,review);
         // With no baseline, every local file counts as added by the user.
         var baseline=skill.Baseline==null?new Dictionary<string,byte[]>():Files.ReadTree(skill.Baseline);
         // The AI never sees binary files, so the user's own binary changes are carried over here
@@ -78,14 +78,14 @@ public static class Proposals
             // It is a conflict only when both sides changed the bytes differently. Identical edits
             // on both sides pass.
             if(upstreamChanged&&!((mine??[]).SequenceEqual(theirs??[])))throw new InvalidDataException($"Both versions changed binary asset {path}. Resolve that asset manually before generating a proposal.");
-            var target=Files.SafeChild(base_,path);
+            var target=Files.SafeChild(review,path);
             // A local deletion removes the upstream copy. Otherwise the local bytes and their Unix
             // mode replace it.
             if(mine==null) {if(File.Exists(target))File.Delete(target);} else {Directory.CreateDirectory(Path.GetDirectoryName(target)!);File.WriteAllBytes(target,mine);if(!OperatingSystem.IsWindows())File.SetUnixFileMode(target,File.GetUnixFileMode(Path.Combine(skill.Active,path)));}
         }
         foreach(var file in proposal.Files)
         {
-            var target=Files.SafeChild(base_,file.Path);
+            var target=Files.SafeChild(review,file.Path);
             if(!touched.Add(file.Path)||!paths.Contains(file.Path))throw new InvalidDataException("Proposal contains an unknown or duplicate file path.");
             // The upstream bytes and the local bytes are both tested, so either side being binary
             // blocks the edit.
@@ -93,10 +93,10 @@ public static class Proposals
             if(file.Delete) {if(File.Exists(target))File.Delete(target);}
             else{Directory.CreateDirectory(Path.GetDirectoryName(target)!);File.WriteAllText(target,file.Content);if(!OperatingSystem.IsWindows()&&File.Exists(Path.Combine(skill.Active,file.Path)))File.SetUnixFileMode(target,File.GetUnixFileMode(Path.Combine(skill.Active,file.Path)));}
         }
-        var metadata=Files.Metadata(base_);
-        // Item1 from the skill's metadata must still equal the stored name.
-        if(metadata.Item1!=skill.Name)throw new InvalidDataException("A proposal cannot rename the skill.");
-        return base_;
+        var metadata=Files.Metadata(review);
+        // The name in the skill's metadata must still equal the stored name.
+        if(metadata.Name!=skill.Name)throw new InvalidDataException("A proposal cannot rename the skill.");
+        return review;
     }
     public static async Task Suggest(Library library,string id,Agent agent,string feedback,IMergeProposalProvider? provider=null,CancellationToken token=default)
     {
