@@ -351,8 +351,7 @@ public partial class MainViewModel(Library library, ISkillsCatalog? catalog = nu
         // The list is rebuilt from the new state at once, so the selection is matched by Id
         // against fresh skills before the inventory is read.
         Filter();
-        var inventory = await library.Inventory();
-        installedInventory = [.. inventory];
+        installedInventory = await library.Inventory();
         FilterInstalled();
         OnPropertyChanged(nameof(SkillCount));
         OnPropertyChanged(nameof(UpdateCount));
@@ -389,8 +388,7 @@ public partial class MainViewModel(Library library, ISkillsCatalog? catalog = nu
     private Task ApplySwitches() => Work(async _ =>
     {
         var skill = SelectedSkill ?? throw new InvalidOperationException("Select a skill.");
-        var codex = CodexEnabled; var claude = ClaudeEnabled;
-        await library.SetSwitches(skill.Id, codex, claude);
+        await library.SetSwitches(skill.Id, CodexEnabled, ClaudeEnabled);
     }, "App switches saved. Reload or start a new agent session if needed.");
     [RelayCommand]
     private Task Import() => Work(async _ =>
@@ -476,7 +474,7 @@ public partial class MainViewModel(Library library, ISkillsCatalog? catalog = nu
         var failures = new List<string>();
         // A failing agent does not hide the other agent's plugins. The failures are raised after
         // the loop so Status lists them all.
-        foreach (var agent in Agents.OfType<Agent>())
+        foreach (var agent in Agents)
         {
             try { foreach (var plugin in await new AgentAdapter(agent, library.Store).Inventory(token)) Plugins.Add(plugin); }
             catch (Exception error) when (error is not OperationCanceledException) { failures.Add($"{agent}: {error.Message}"); }
@@ -487,9 +485,8 @@ public partial class MainViewModel(Library library, ISkillsCatalog? catalog = nu
     private Task ApplyPlugin() => Work(async token =>
     {
         var plugin = SelectedPlugin ?? throw new InvalidOperationException("Select a plugin.");
-        var enabled = PluginEnabled;
         var adapter = new AgentAdapter(plugin.Agent, library.Store);
-        await adapter.SetEnabled(plugin, enabled, token);
+        await adapter.SetEnabled(plugin, PluginEnabled, token);
         var inventory = await adapter.Inventory(token);
         // Only this plugin's agent rows are replaced. The loop runs backward so removals do not
         // skip entries, and the selection is restored by Id and Agent.
@@ -1182,9 +1179,8 @@ public partial class MainViewModel(Library library, ISkillsCatalog? catalog = nu
 
     /// <summary>
     /// Resolves a relative link in the previewed markdown to a file of the current skill. Absolute
-    /// URIs, rooted paths and backslashes give null. The fragment is dropped: "guide.md#intro" has
-    /// length 14 and prefix length 8, so the slice stops 6 from the end and leaves "guide.md". A
-    /// bare "#intro" points at the current file. A link with a query string gives null.
+    /// URIs, rooted paths and backslashes give null. The fragment is dropped: "guide.md#intro"
+    /// leaves "guide.md". A bare "#intro" points at the current file. A link with a query string gives null.
     /// </summary>
     public SkillEditorFile? ResolveEditorReference(string reference)
     {
@@ -1192,7 +1188,7 @@ public partial class MainViewModel(Library library, ISkillsCatalog? catalog = nu
             Uri.TryCreate(reference, UriKind.Absolute, out _) || reference.StartsWith('/') || reference.Contains('\\')) return null;
         try
         {
-            var relative = reference[..^(reference.Length - reference.Split('#', 2)[0].Length)];
+            var relative = reference.Split('#', 2)[0];
             if (relative.Length == 0) return SelectedEditorFile;
             if (relative.Contains('?')) return null;
             var directory = Path.GetDirectoryName(current) ?? "";
