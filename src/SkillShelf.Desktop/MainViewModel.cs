@@ -1180,7 +1180,8 @@ public partial class MainViewModel(Library library, ISkillsCatalog? catalog = nu
     /// <summary>
     /// Resolves a relative link in the previewed markdown to a file of the current skill. Absolute
     /// URIs, rooted paths and backslashes give null. The fragment is dropped: "guide.md#intro"
-    /// leaves "guide.md". A bare "#intro" points at the current file. A link with a query string gives null.
+    /// leaves "guide.md". A bare "#intro" points at the current file. A link with a query string
+    /// gives null.
     /// </summary>
     public SkillEditorFile? ResolveEditorReference(string reference)
     {
