@@ -7,6 +7,7 @@ here=$(cd "$(dirname "$0")" && pwd)
 work=${SKILLSHELF_STUBS:-${TMPDIR:-/tmp}/skillshelf-stubs}
 bash "$here/github/setup.sh" "$work/github" >/dev/null
 export GIT_CONFIG_GLOBAL="$work/github/gitconfig"
+rm -f "$work/catalog.out"
 python3 "$here/skills-sh/server.py" > "$work/catalog.out" &
 catalog=$!
 trap 'kill $catalog 2>/dev/null' EXIT
